@@ -175,9 +175,9 @@ namespace PDFFilePrint
 
         private string CreateFileNameToPrintTo(FilePrinterSettings filePrinterSettings)
         {
-            // Names have one-second resolution, e.g. "2000-01-31-13-05-09.xps" inside
-            // DefaultPrintToDirectory.
-            return Path.Combine(filePrinterSettings.DefaultPrintToDirectory, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".xps");
+            // Names have one-millisecond resolution, e.g. "2000-01-31-13-05-09-042.xps" inside
+            // DefaultPrintToDirectory, so that jobs started within the same second don't share one.
+            return Path.Combine(filePrinterSettings.DefaultPrintToDirectory, DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".xps");
         }
 
         public void AbortIfSourcePDFFileDoesNotExist(string fileFromName)

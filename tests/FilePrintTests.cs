@@ -10,7 +10,7 @@ using Xunit;
 namespace PDFFilePrint.Tests
 {
     // One class, so that no two prints run at once: they would share PDFium and the
-    // one-second file names of DefaultPrintToDirectory.
+    // millisecond file names of DefaultPrintToDirectory.
     public class FilePrintTests
     {
         private const string TwoPages = "TwoPages.pdf";
@@ -22,7 +22,7 @@ namespace PDFFilePrint.Tests
             var before = Directory.GetFiles(PrintToDirectory, "*.xps");
             new FilePrint(TwoPages, null);
             string created = Directory.GetFiles(PrintToDirectory, "*.xps").Except(before).Single();
-            Assert.Matches(@"^\d{4}(-\d\d){5}\.xps$", Path.GetFileName(created));
+            Assert.Matches(@"^\d{4}(-\d\d){5}-\d{3}\.xps$", Path.GetFileName(created));
             Assert.Contains("%%Pages: 2", File.ReadAllText(created));
 
             string named = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ps");
