@@ -66,7 +66,7 @@ namespace PDFFilePrint
         {
             try
             {
-                Yeah(fileFromName, pageSettings, printerSettings);
+                LoadAndPrint(fileFromName, pageSettings, printerSettings);
             }
             catch
             {
@@ -76,7 +76,7 @@ namespace PDFFilePrint
             }
         }
 
-        private static void Yeah(string fileFromName, PageSettings pageSettings, PrinterSettings printerSettings)
+        private static void LoadAndPrint(string fileFromName, PageSettings pageSettings, PrinterSettings printerSettings)
         {
             using (var document = PdfDocument.Load(fileFromName))
             {
